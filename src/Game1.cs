@@ -63,7 +63,6 @@ namespace PingPong
         protected override void LoadContent()
         {
             spriteBatch = new SpriteBatch(GraphicsDevice);
-            spriteBatch = new SpriteBatch(GraphicsDevice);
             p.texture = Content.Load<Texture2D>("gioc1");
             p.origin = new Vector2(p.texture.Width / 2, p.texture.Height / 2);
             p.posizione = new Vector2(20f, 300f);
@@ -88,14 +87,16 @@ namespace PingPong
         /// </summary>
         private void notboundPall()
         {
-            if (posizionePallina.Y >= 548f)
+            // Only a ball heading into the wall is turned, so one still past the line after a bounce
+            // is not turned back again.
+            if (posizionePallina.Y >= 548f && Math.Sin(pallinaDirez) > 0)
             {
                 pallinaDirez = -pallinaDirez;
                 // Each wall bounce adds one unit per frame, so a rally of five bounces takes the
                 // speed from 6 to 11.
                 pallinaSpeed++;
             }
-            if (posizionePallina.Y <= 58f)
+            if (posizionePallina.Y <= 58f && Math.Sin(pallinaDirez) < 0)
             {
                 pallinaDirez = -pallinaDirez;
                 pallinaSpeed++;

@@ -183,6 +183,13 @@ namespace PingPong.Tests
             game.Step();
             Assert.Equal(1d, Direz);
             Assert.Equal(7d, Speed);
+            // A paddle hit near the wall, with its extra step, puts the ball two steps past the line.
+            game.Restore();
+            game.Set("posizione", new Vector2(20f, 490f), p);
+            Play(new Vector2(30f, 546f), Math.PI, 6d);
+            for (int i = 0; i < 3; i++) game.Step();
+            Assert.True(Ball.Y < 548f);
+            Assert.Equal(7.06d, Speed, 6);
         }
 
         [Fact]
