@@ -258,9 +258,7 @@ namespace PingPong
             spriteBatch.Begin();
             GraphicsDevice.Clear(Color.White);
 
-            Texture2D campo = Content.Load<Texture2D>("campo");
-            campo = Content.Load<Texture2D>("campo");
-            spriteBatch.Draw(campo, new Rectangle(0, 0, 800, 600), Color.White);
+            spriteBatch.Draw(bg, new Rectangle(0, 0, 800, 600), Color.White);
 
             if (inizio)
             {
