@@ -3,12 +3,12 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace PingPong
 {
+    /// <summary>
+    /// Sprite and motion state for one paddle; every field is public and set directly by the
+    /// game.
+    /// </summary>
     class player
     {
-        /// <summary>
-        /// Sprite and motion state for one paddle; every field is public and set directly by the
-        /// game.
-        /// </summary>
         public Texture2D texture = null;
         public Vector2 posizione = Vector2.Zero;
         public Vector2 origin = Vector2.Zero;
